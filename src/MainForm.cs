@@ -933,5 +933,254 @@ namespace LiveAssistant
             // 240 characters.
             return string.IsNullOrEmpty(body) ? "" : (body.Length > 240 ? body.Substring(0, 240) : body);
         }
+
+        // ---------- 壳：常量、字段、启动 ----------
+        internal static bool DebugChannel_;   // --debug / LA_DEBUG=1：只有这时才开 DevTools
+        const string HOME = "https://buyin.jinritemai.com/dashboard/live/control";
+        const string APP_VER = "3.74";
+        const int HK_BASE = 9000, HK_PROD_BASE = 96, MOD_NOREPEAT = 0x4000, CAP_H = 40;
+        const long LA_LOG_MAX = 2 << 20, ACTION_LOG_MAX = 2 << 20, BIN_LOG_MAX = 4 << 20;
+        const string UpdateStagingDirName = "update";
+        static readonly string RES_BASE = "https://www.res-update.example/download/res/";
+        // 资产 manifest 验签公钥（私钥离线保存）
+        const string RES_PUBKEY = "<RSAKeyValue><Modulus>tH+Luxk/eVaQfj9l0fxznEWY6wNG+BAEuDMkqp3dxnQq2YjUbRI0jBKm0BH9P9AEb0PurITr3zqgUkyhGzjgfppFYpBz0bEKJoUkTtSRlbH4D99aG6doo0iLDv/ru8zoGceY0OczEb28zpRMbM31jYAFKRD3Ey6T4IwJHwl167SiTpdbcdj5g95ZMUGg2mRFSn+R2wvhhuDtzalXMOveVXtsY/UgE1WvvwXvYsyWwjZxOuBucI6SwFFQAWRlj4DO3jMbwC/Kd76w+aCdmBxklRZtSXYasfmpG35Pd6qvRAVeH+EvPVIrdmNmyRdsUBzwIs/J5nPEOiXWV0DtZ+LNxw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+        // 面板页可以发来的消息类型（白名单）
+        static readonly HashSet<string> PanelPageTypes = new HashSet<string> {
+            "alert", "reply-speechtext", "dyget", "dy-download", "asr", "hotkeys", "hot-products", "open", "live-screen", "rap",
+            "script-active", "script-list", "script-use", "script-hit", "script-hit-round", "script-round",
+            "lex-suggest", "lex-hit", "ai-reply", "pack", "queue-count", "license", "logout" };
+        // 转给控制台页 window.__rapDispatch 的页面动作
+        static readonly HashSet<string> RapActions = new HashSet<string> { "skuProbe" };
+
+        [DllImport("user32.dll")] static extern bool RegisterHotKey(IntPtr hWnd, int id, int fsModifiers, int vk);
+        [DllImport("user32.dll")] static extern bool UnregisterHotKey(IntPtr hWnd, int id);
+        [DllImport("user32.dll", EntryPoint = "FlashWindowEx")] static extern bool WinFlashWindowEx(ref FLASHWINFO pwfi);
+        [DllImport("user32.dll")] static extern bool IsZoomed(IntPtr hWnd);
+        [StructLayout(LayoutKind.Sequential)]
+        struct FLASHWINFO { public uint cbSize; public IntPtr hwnd; public uint dwFlags; public uint uCount; public uint dwTimeout; }
+
+        readonly string appDir, dataDir;
+        LicenseClient lic;
+        readonly HashSet<string> skuBusy = new HashSet<string>();
+        readonly Dictionary<int, string> hotkeys = new Dictionary<int, string>();
+        readonly List<int> hkRegistered = new List<int>();
+        readonly List<string> hotProducts = new List<string>();
+        readonly Dictionary<string, string> hotProductMap = new Dictionary<string, string>();
+        readonly List<string[]> favorites = new List<string[]>();
+        ContextMenuStrip favMenu;
+        NotifyIcon alertTray;
+        readonly System.Collections.Concurrent.ConcurrentQueue<string> logQueue = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        readonly object logLock = new object(), logRotateLock = new object();
+        System.Threading.Timer logFlushTimer;
+        bool loggedIn, cliOpenBypass, panelReady, zoomed, inUserMove;
+        string lastAccountKey = "";
+        int tabSeq;
+        Point? dragFrom;
+        Panel chromeHost, caption, addrBar, pageHost;
+        Label lblBrand;
+        Image brandImg;
+        EdgeTabs tabs;
+        CaptionButton btnMin, btnMax, btnClose;
+        NavButton btnBack, btnFwd, btnReload, btnHome, btnGo, btnStar, btnPanel, btnTop;
+        UrlField urlBox;
+        StatusStrip statusBar;
+        ToolStripStatusLabel stInfo;
+        SplitContainer split;
+        WebView2 panel, browser;
+
+        public MainForm()
+        {
+            appDir = AppDomain.CurrentDomain.BaseDirectory;
+            dataDir = Path.Combine(appDir, "UserData");
+            try { Directory.CreateDirectory(dataDir); } catch { }
+            // 退出时把缓冲里的日志刷盘（含自助更新的 Environment.Exit）
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => FlushLogs();
+            TryApplySelfUpdate();
+            Text = "dralato";
+            FormBorderStyle = FormBorderStyle.None;
+            StartPosition = FormStartPosition.CenterScreen;
+            Size = new Size(1280, 800);
+            MinimumSize = new Size(1000, 600);
+            lic = new LicenseClient(dataDir, LogDiag, LogAction, SendPanel, title => {
+                if (InvokeRequired) BeginInvoke((Action)delegate { Text = title; }); else Text = title;
+            });
+            lic.OnNeedLogin = why => BeginInvoke((Action)delegate {
+                // 登录窗不确认就关掉 = 退出程序
+                using (var gate = new LoginGateForm(lic, why))
+                    if (gate.ShowDialog(this) != DialogResult.OK) Close();
+            });
+            BuildUi();
+            LoadFavorites();
+            LoadHotkeys();
+            panel.CreationProperties = NewProps();
+            panel.CoreWebView2InitializationCompleted += (s, e) => {
+                if (!e.IsSuccess) { LogDiag("面板 WebView2 初始化失败"); return; }
+                panel.CoreWebView2.Settings.AreDevToolsEnabled = NewSettings().AreDevToolsEnabled;
+                OnResActivated();
+            };
+            panel.NavigationCompleted += (s, e) => { panelReady = true; lic.PushStatus(); NotifyPanelLoginState(loggedIn); };
+            panel.WebMessageReceived += (s, e) => LogDiag("[msg<-panel] " + e.TryGetWebMessageAsString());
+            try { panel.EnsureCoreWebView2Async(null); } catch (Exception ex) { LogDiag("面板初始化抛错 " + ex.Message); }
+            NewTab(HOME);
+            lic.Ensure(this);
+            CheckResUpdate();
+            var skuTimer = new System.Windows.Forms.Timer { Interval = 15000 };
+            skuTimer.Tick += (s, e) => SkuPoll();
+            skuTimer.Start();
+        }
+
+        // 在 UI 线程里给面板执行脚本；面板页没加载好时丢弃
+        void CallPanel(string js)
+        {
+            if (InvokeRequired) { try { BeginInvoke((Action)delegate { CallPanel(js); }); } catch { } return; }
+            if (!panelReady || panel == null || panel.CoreWebView2 == null) return;
+            try { panel.CoreWebView2.ExecuteScriptAsync(js); } catch (Exception ex) { LogDiag("面板脚本失败 " + ex.Message); }
+        }
+        // JSON 对象里补上 "src":src（对象自带的 src 在后面，优先）
+        static string TagSource(string json, string src)
+        {
+            var t = (json ?? "").Trim();
+            if (!t.StartsWith("{")) return t;
+            var rest = t.Substring(1).TrimStart();
+            return "{\"src\":" + JsonQuote(src) + (rest.StartsWith("}") ? "" : ",") + rest;
+        }
+        void SetStatus(string text) { if (stInfo != null) stInfo.Text = text; }
+        CoreWebView2CreationProperties NewProps() { return new CoreWebView2CreationProperties { UserDataFolder = dataDir }; }
+        class ViewSettings { public bool AreDevToolsEnabled; }
+        static ViewSettings NewSettings() { return new ViewSettings { AreDevToolsEnabled = DebugChannel_ }; }
+        static Task<string> Eval(CoreWebView2 core, string js) { return core.ExecuteScriptAsync(js); }
+        static Task WaitMs(int ms) { return Task.Delay(ms); }
+        // 分享页内嵌数据（RENDER_DATA / _ROUTER_DATA）→ JSON 文本；没有则 "{}"
+        const string DyUnwrapJs = "(function(){try{var e=document.getElementById('RENDER_DATA');if(e&&e.textContent)return decodeURIComponent(e.textContent);if(window._ROUTER_DATA)return JSON.stringify(window._ROUTER_DATA);if(window.SSR_RENDER_DATA)return JSON.stringify(window.SSR_RENDER_DATA);}catch(x){}return '{}';})()";
+
+        // ---------- 窗口：标题栏、布局 ----------
+        void LayoutChrome()
+        {
+            int w = chromeHost.ClientSize.Width;
+            caption.SetBounds(0, 0, w, CAP_H);
+            addrBar.SetBounds(0, CAP_H, w, chromeHost.Height - CAP_H);
+            lblBrand.SetBounds(34, 0, 70, CAP_H);
+            btnClose.SetBounds(w - 46, 0, 46, CAP_H);
+            btnMax.SetBounds(w - 92, 0, 46, CAP_H);
+            btnMin.SetBounds(w - 138, 0, 46, CAP_H);
+            tabs.SetBounds(108, 6, Math.Max(0, w - 138 - 8 - 108), CAP_H - 6);
+            int h = addrBar.Height, y = (h - 32) / 2, x = 8;
+            foreach (var b in new[] { btnBack, btnFwd, btnReload, btnHome }) { b.SetBounds(x, y, 32, 32); x += 34; }
+            int r = w - 8 - 64;
+            btnTop.SetBounds(r, y, 64, 32);
+            foreach (var b in new[] { btnPanel, btnStar, btnGo }) { r -= 34; b.SetBounds(r, y, 32, 32); }
+            urlBox.SetBounds(x + 6, y, Math.Max(40, r - x - 12), 32);
+            addrBar.Invalidate();
+        }
+        // 右侧面板宽度夹在最小宽度与半屏之间，其余给页面
+        void ClampSplitter()
+        {
+            if (split.Panel2Collapsed) return;
+            int p2 = split.Width - split.SplitterWidth - split.SplitterDistance;
+            p2 = Math.Max(split.Panel2MinSize, Math.Min(p2, split.Width / 2));
+            int want = split.Width - split.SplitterWidth - p2;
+            if (want >= split.Panel1MinSize && want != split.SplitterDistance) split.SplitterDistance = want;
+        }
+        void ApplyNormalSize()
+        {
+            var wa = Screen.FromControl(this).WorkingArea;
+            if (Width > wa.Width || Height > wa.Height)
+                Bounds = new Rectangle(wa.X + wa.Width / 10, wa.Y + wa.Height / 10, wa.Width * 4 / 5, wa.Height * 4 / 5);
+            LayoutChrome(); ClampSplitter();
+        }
+        void ToggleMaximize()
+        {
+            if (WindowState == FormWindowState.Maximized) WindowState = FormWindowState.Normal;
+            else { MaximizedBounds = Screen.FromControl(this).WorkingArea; WindowState = FormWindowState.Maximized; }
+            btnMax.IsMaximized = WindowState == FormWindowState.Maximized;
+        }
+        void TogglePanel()
+        {
+            split.Panel2Collapsed = !split.Panel2Collapsed;
+            ClampSplitter();
+        }
+        // 无边框窗口：按住标题栏拖动，双击最大化 / 还原（坐标相对按下的控件，窗口跟着动）
+        void CaptionDown(Point at, int clicks)
+        {
+            if (clicks >= 2) { dragFrom = null; ToggleMaximize(); return; }
+            dragFrom = WindowState == FormWindowState.Normal ? at : (Point?)null;
+        }
+        void CaptionMove(Point at)
+        {
+            if (dragFrom == null) return;
+            Location = new Point(Location.X + at.X - dragFrom.Value.X, Location.Y + at.Y - dragFrom.Value.Y);
+        }
+        void CaptionUp() { dragFrom = null; }
+        void AddrBar_Paint(object sender, PaintEventArgs e)
+        {
+            using (var pen = new Pen(Chrome.Line))
+            {
+                e.Graphics.DrawLine(pen, 0, addrBar.Height - 1, addrBar.Width, addrBar.Height - 1);
+                e.Graphics.DrawRectangle(pen, urlBox.Left - 1, urlBox.Top - 1, urlBox.Width + 1, urlBox.Height + 1);
+            }
+        }
+
+        // ---------- 标签页 ----------
+        // 地址框和星标跟着当前标签走
+        void UpdateUrlBox()
+        {
+            var v = FindView(tabs.SelectedTab);
+            string u = "";
+            try { u = v != null && v.CoreWebView2 != null ? v.CoreWebView2.Source : (tabs.SelectedTab != null ? tabs.SelectedTab.Tip : ""); } catch { }
+            urlBox.Text = u ?? "";
+            UpdateStarState();
+        }
+        // 地址栏输入：没写协议的补 https://
+        void NavigateUrl(string text, WebView2 view)
+        {
+            var t = (text ?? "").Trim();
+            if (t.Length == 0 || view == null) return;
+            if (t.IndexOf("://", StringComparison.Ordinal) < 0 && !t.StartsWith("about:", StringComparison.OrdinalIgnoreCase)) t = "https://" + t;
+            Uri u;
+            if (!Uri.TryCreate(t, UriKind.Absolute, out u)) { SetStatus("网址不对：" + text); return; }
+            try { if (view.CoreWebView2 != null) view.CoreWebView2.Navigate(u.AbsoluteUri); else view.Source = u; }
+            catch (Exception ex) { SetStatus("打开失败：" + ex.Message); }
+        }
+        // 控制台（第一个标签）不能关
+        void CloseTab(EdgeTab tab)
+        {
+            int i = tabs.IndexOf(tab);
+            if (i <= 0) return;
+            bool wasSelected = tabs.SelectedTab == tab;
+            tabs.TabPages.Remove(tab);
+            if (wasSelected) tabs.SelectedIndex = Math.Min(i, tabs.TabPages.Count - 1);
+            tabs.Invalidate();
+            pageHost.Controls.Remove(tab);
+            var v = FindView(tab);
+            if (v != null) v.Dispose();
+            tab.Dispose();
+        }
+        void OpenInNewTab(string url) { NewTab(url); }
+        // 控制台导航完成：查登录状态；正在看控制台时刷新地址框
+        void TabNavigationChanged(WebView2 view)
+        {
+            DetectLogin();
+            if (FindView(tabs.SelectedTab) == view) UpdateUrlBox();
+        }
+        // 资源更新后（及面板首次就绪）载入 appDir\assistant.html
+        void OnResActivated()
+        {
+            if (panel == null || panel.CoreWebView2 == null) return;
+            var page = Path.Combine(appDir, "assistant.html");
+            if (!File.Exists(page)) { LogDiag("面板页不存在：" + page); return; }
+            try { panel.CoreWebView2.Navigate(new Uri(page).AbsoluteUri); LogDiag("面板页载入：" + page); }
+            catch (Exception ex) { LogDiag("面板页载入失败 " + ex.Message); }
+        }
+    }
+
+    // 商品页正则片段（JS 正则字面量用，已转义）
+    static class SkuRe
+    {
+        static readonly Dictionary<string, string> parts = new Dictionary<string, string> {
+            { "n", "\"name\"\\s*:\\s*" },
+            { "nMid", "\\s*,\\s*\"price\"\\s*:\\s*" },
+            { "nTail", "\\d+" },
+            { "end", "\\s(?:价格|售价|规格|库存|品牌|产地)" } };
+        public static string Js(string name) { string v; return parts.TryGetValue(name, out v) ? v : ""; }
     }
 }
