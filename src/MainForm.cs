@@ -976,6 +976,7 @@ namespace LiveAssistant
         string lastAccountKey = "";
         int tabSeq;
         Point? dragFrom;
+        Rectangle? restoreBounds;   // 最大化前的位置（null = 没最大化）
         Panel chromeHost, caption, addrBar, pageHost;
         Label lblBrand;
         Image brandImg;
@@ -1088,11 +1089,12 @@ namespace LiveAssistant
                 Bounds = new Rectangle(wa.X + wa.Width / 10, wa.Y + wa.Height / 10, wa.Width * 4 / 5, wa.Height * 4 / 5);
             LayoutChrome(); ClampSplitter();
         }
+        // 无边框窗口自己铺满工作区（不盖任务栏），再点一下回到原来的位置和大小
         void ToggleMaximize()
         {
-            if (WindowState == FormWindowState.Maximized) WindowState = FormWindowState.Normal;
-            else { MaximizedBounds = Screen.FromControl(this).WorkingArea; WindowState = FormWindowState.Maximized; }
-            btnMax.IsMaximized = WindowState == FormWindowState.Maximized;
+            if (restoreBounds != null) { Bounds = restoreBounds.Value; restoreBounds = null; }
+            else { restoreBounds = Bounds; Bounds = Screen.FromControl(this).WorkingArea; }
+            btnMax.IsMaximized = restoreBounds != null;
         }
         void TogglePanel()
         {
@@ -1103,7 +1105,7 @@ namespace LiveAssistant
         void CaptionDown(Point at, int clicks)
         {
             if (clicks >= 2) { dragFrom = null; ToggleMaximize(); return; }
-            dragFrom = WindowState == FormWindowState.Normal ? at : (Point?)null;
+            dragFrom = WindowState == FormWindowState.Normal && restoreBounds == null ? at : (Point?)null;
         }
         void CaptionMove(Point at)
         {

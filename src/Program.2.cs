@@ -553,6 +553,7 @@ namespace LiveAssistant
                     wv.CoreWebView2.Profile.PreferredColorScheme = Microsoft.Web.WebView2.Core.CoreWebView2PreferredColorScheme.Dark;
                     wv.CoreWebView2.NewWindowRequested += (ss, ee) => { ee.Handled = true; this.BeginInvoke(new Action(() => NewTab(ee.Uri))); };
                     wv.CoreWebView2.Settings.IsStatusBarEnabled = !first;
+                    wv.CoreWebView2.Settings.AreDevToolsEnabled = NewSettings().AreDevToolsEnabled;
                 }
             };
             wv.NavigationCompleted += (s, e) =>
