@@ -142,6 +142,8 @@ namespace LiveAssistant {
             TipText = tip;
         }
         public string TipText { get { return tips.GetToolTip(this); } set { tips.SetToolTip(this, value ?? ""); } }
+        // 只认左键点击；右键留给 MouseUp（比如收藏夹菜单）
+        protected override void OnClick(EventArgs e) { var m = e as MouseEventArgs; if (m == null || m.Button == MouseButtons.Left) base.OnClick(e); }
         protected override void OnMouseEnter(EventArgs e) { hover = true; Invalidate(); base.OnMouseEnter(e); }
         protected override void OnMouseLeave(EventArgs e) { hover = false; Invalidate(); base.OnMouseLeave(e); }
     }
@@ -173,14 +175,16 @@ namespace LiveAssistant {
         public Color GlyphColor = Chrome.Ink2;
         public bool Checkable;
         public event EventHandler CheckChanged;
-        public NavButton(string glyph, string tip) : base(tip) { this.glyph = glyph; Size = new Size(32, 32); }
+        public NavButton(string glyph, string tip) : base(tip) {
+            this.glyph = glyph; Size = new Size(32, 32);
+            Click += (s, e) => { if (Checkable) Checked = !Checked; };
+        }
         public string Glyph { get { return glyph; } set { glyph = value; Invalidate(); } }
         public string Caption { get { return caption; } set { caption = value ?? ""; Invalidate(); } }
         public bool Checked {
             get { return isChecked; }
             set { if (isChecked == value) return; isChecked = value; Invalidate(); if (CheckChanged != null) CheckChanged(this, EventArgs.Empty); }
         }
-        protected override void OnClick(EventArgs e) { if (Checkable) Checked = !Checked; base.OnClick(e); }
         protected override void OnPaint(PaintEventArgs e) {
             var g = e.Graphics;
             if (hover || isChecked) using (var b = new SolidBrush(isChecked ? Color.FromArgb(245, 236, 220) : Chrome.Hover)) g.FillRectangle(b, ClientRectangle);

@@ -125,7 +125,7 @@ namespace LiveAssistant.Tests
                 Assert.Equal("\uE734", star.Glyph);
                 Assert.Equal("控制台|https://example.org/one\n控制台|https://example.org/two\n", File.ReadAllText(favFile));
 
-                Mouse(star, "OnMouseUp", MouseButtons.Right, 5, 5);
+                RightClick(star);
                 var menu = Get<ContextMenuStrip>(f, "favMenu");
                 Assert.StartsWith("控制台    example.org/two", menu.Items[0].Text);
                 Assert.StartsWith("控制台    example.org/one", menu.Items[1].Text);
@@ -146,7 +146,7 @@ namespace LiveAssistant.Tests
             try
             {
                 var star = Get<NavButton>(f, "btnStar");
-                Mouse(star, "OnMouseUp", MouseButtons.Right, 5, 5);
+                RightClick(star);
                 var menu = Get<ContextMenuStrip>(f, "favMenu");
                 Assert.Single(menu.Items);
                 Assert.StartsWith("控制台    example.org/one", menu.Items[0].Text);

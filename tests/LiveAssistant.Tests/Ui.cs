@@ -39,6 +39,12 @@ namespace LiveAssistant.Tests
             return m.Invoke(m.IsStatic ? null : o, args);
         }
         public static void Click(Control c) { Call(c, "OnClick", EventArgs.Empty); Pump(() => false, 50); }
+        /// <summary>A right click as the window system delivers it: Click with the right button, then MouseUp.</summary>
+        public static void RightClick(Control c)
+        {
+            Call(c, "OnClick", new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0));
+            Mouse(c, "OnMouseUp", MouseButtons.Right, 5, 5);
+        }
         public static void Mouse(Control c, string on, MouseButtons b, int x, int y, int clicks = 1)
         {
             Call(c, on, new MouseEventArgs(b, clicks, x, y, 0));
