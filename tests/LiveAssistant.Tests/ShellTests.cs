@@ -71,7 +71,7 @@ namespace LiveAssistant.Tests
                 Assert.True(Pump(() => Source(console) == new Uri(file).AbsoluteUri));
 
                 // "+" is refused while the console is not logged in
-                var plus = (Rectangle)Get<Rectangle>(tabs, "PlusRect");
+                var plus = Get<Rectangle>(tabs, "PlusRect");
                 Mouse(tabs, "OnMouseDown", MouseButtons.Left, plus.X + 5, plus.Y + 5);
                 Assert.Single(tabs.TabPages);
                 Assert.StartsWith("请先在第一个标签页登录", Get<ToolStripStatusLabel>(f, "stInfo").Text);
@@ -83,7 +83,7 @@ namespace LiveAssistant.Tests
                 Assert.Equal(1, tabs.SelectedIndex);
                 Assert.True(tabs.TabPages[1].Visible && !tabs.TabPages[0].Visible);
                 Enter(f, "example.org/c");
-                var second = Get<WebView2>(f, "browser") == console ? (WebView2)tabs.TabPages[1].Controls[0] : null;
+                var second = (WebView2)tabs.TabPages[1].Controls[0];
                 Assert.True(Pump(() => Source(second) == "https://example.org/c"));
 
                 var first = (Rectangle)Call(tabs, "TabRect", 0);
