@@ -1005,6 +1005,8 @@ namespace LiveAssistant
             lic = new LicenseClient(dataDir, LogDiag, LogAction, SendPanel, title => {
                 if (InvokeRequired) BeginInvoke((Action)delegate { Text = title; }); else Text = title;
             });
+            lic.OnScript = body => SendPanel("{\"type\":\"script-active\",\"data\":" + (PanelJson(body) ?? "null") + "}");
+            lic.OnScriptList = body => SendPanel("{\"type\":\"script-list\",\"data\":" + (PanelJson(body) ?? "null") + "}");
             lic.OnNeedLogin = why => BeginInvoke((Action)delegate {
                 // 登录窗不确认就关掉 = 退出程序
                 using (var gate = new LoginGateForm(lic, why))
@@ -1020,7 +1022,7 @@ namespace LiveAssistant
                 OnResActivated();
             };
             panel.NavigationCompleted += (s, e) => { panelReady = true; lic.PushStatus(); NotifyPanelLoginState(loggedIn); };
-            panel.WebMessageReceived += (s, e) => LogDiag("[msg<-panel] " + e.TryGetWebMessageAsString());
+            panel.WebMessageReceived += (s, e) => OnPanelMessage(e.TryGetWebMessageAsString());
             try { panel.EnsureCoreWebView2Async(null); } catch (Exception ex) { LogDiag("面板初始化抛错 " + ex.Message); }
             NewTab(HOME);
             lic.Ensure(this);
@@ -1172,6 +1174,74 @@ namespace LiveAssistant
             if (!File.Exists(page)) { LogDiag("面板页不存在：" + page); return; }
             try { panel.CoreWebView2.Navigate(new Uri(page).AbsoluteUri); LogDiag("面板页载入：" + page); }
             catch (Exception ex) { LogDiag("面板页载入失败 " + ex.Message); }
+        }
+
+        // ---------- 面板消息：白名单里的类型交给各自的处理，其余记日志丢弃 ----------
+        void OnPanelMessage(string json)
+        {
+            LogDiag("[msg<-panel] " + json);
+            string type = JsonStr(json, "type");
+            if (!IsPanelPageType(type)) { LogDiag("面板消息已丢弃（类型不在白名单）：" + type); return; }
+            switch (type)
+            {
+                case "alert": OnAlert(json); break;
+                case "reply-speechtext": DoAiReply(json); break;
+                case "dyget": DyGetFromCmd(JsonStr(json, "url")); break;
+                case "dy-download": DoDyDownload(JsonStr(json, "url"), JsonStr(json, "name"), JsonStr(json, "dir")); break;
+                case "asr": DyAsr(JsonStr(json, "media"), JsonStr(json, "name"), JsonStr(json, "size")); break;
+                case "hotkeys": SaveHotkeysFromJson(json); break;
+                case "hot-products": SaveProductHotkeys(json); break;
+                case "open": OpenOrFocus(JsonStr(json, "url"), JsonStr(json, "why"), JsonStr(json, "focus") == "true"); break;
+                case "live-screen": if (HasCompassTab()) LogDiag("直播大屏已打开，不再点"); else ClickLiveScreen(); break;
+                case "rap":
+                    string obj = PanelJson(json);
+                    if (!IsRapAction(JsonStr(json, "action")) || obj == null) { LogDiag("rap 动作已拒绝：" + JsonStr(json, "action")); break; }
+                    try { browser.CoreWebView2.ExecuteScriptAsync("window.__rapDispatch && window.__rapDispatch(" + obj + ")"); }
+                    catch (Exception ex) { LogDiag("rap 转发失败 " + ex.Message); }
+                    break;
+                case "script-active": lic.FetchScript(null); break;
+                case "script-list": lic.FetchScriptList(); break;
+                case "script-use": lic.PostScriptUse(JsonInt(json, "id")); break;
+                case "script-hit": lic.PostScriptHit(JsonInt(json, "id"), JsonStr(json, "event")); break;
+                case "script-hit-round": lic.PostScriptHitRound(JsonInt(json, "id"), JsonStr(json, "event"), JsonInt(json, "round"), JsonStr(json, "sell_key")); break;
+                case "script-round":
+                    lic.PostScriptRound(JsonInt(json, "id"), JsonInt(json, "round"), JsonStr(json, "sell_key"), JsonInt(json, "chats"), JsonInt(json, "asks"),
+                        JsonInt(json, "clicks"), JsonInt(json, "orders"), JsonNum(json, "gmv"), JsonInt(json, "secs"));
+                    break;
+                case "lex-suggest": lic.PostLexSuggest(JsonStr(json, "cat"), JsonStr(json, "q")); break;
+                case "lex-hit": lic.PostLexHit(JsonStr(json, "cat"), JsonStr(json, "kw"), JsonStr(json, "event")); break;
+                case "ai-reply":
+                    string id = JsonStr(json, "id");
+                    lic.PostAiReply(JsonStr(json, "prompt"), JsonInt(json, "max"), r => {
+                        r["type"] = "ai-reply"; r["id"] = id;
+                        SendPanel(new JavaScriptSerializer().Serialize(r));
+                    });
+                    break;
+                case "pack": lic.EnqueuePack(JsonStr(json, "pack")); goto case "queue-count";
+                case "queue-count": SendPanel("{\"type\":\"queue-count\",\"count\":" + lic.QueueCount() + "}"); break;
+                case "license": lic.PushStatus(); break;
+                case "logout": lic.Logout(); break;
+            }
+        }
+        // 控制台页（第一个标签）的登录状态和商品读回
+        void OnConsoleMessage(string json)
+        {
+            string type = JsonStr(json, "type");
+            if (type == "login-state") HandleLoginState(json);
+            else if (type == "sku-info") OnSkuInfo(json);
+        }
+        // 全局热键：槽位 HK_BASE+k → hotkey，商品 9100+i → hot-product
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == 0x0312)
+            {
+                int id = m.WParam.ToInt32();
+                if (id >= 9100 && id - 9100 < hotProducts.Count)
+                    SendPanel("{\"type\":\"hot-product\",\"name\":" + JsonQuote(hotProducts[id - 9100]) + ",\"kw\":" + JsonQuote(hotProductMap[hotProducts[id - 9100]]) + "}");
+                else if (hotkeys.ContainsKey(id - HK_BASE))
+                    SendPanel("{\"type\":\"hotkey\",\"slot\":" + (id - HK_BASE) + ",\"key\":" + JsonQuote(hotkeys[id - HK_BASE]) + "}");
+            }
+            base.WndProc(ref m);
         }
     }
 

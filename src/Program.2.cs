@@ -299,7 +299,7 @@ namespace LiveAssistant
         {
             try
             {
-                string js = @"(function(){try{var u=location.href;var loginDom=document.querySelector('input[type=""password""]')||document.querySelector('[class*=""login"" i]')||document.querySelector('input[placeholder*=""手机""]');var logged=(u.indexOf('https://buyin.jinritemai.com/dashboard')===0)&&!loginDom;var raw='';try{raw=localStorage.getItem('BUYIN_USER_LOGIN_STORAGE')||'';}catch(e1){}if(!raw){try{var cs=(document.cookie||'').split(';');for(var i=0;i<cs.length;i++){var c=cs[i].replace(/^\s+|\s+$/g,'');if(/^(SASID|BUYIN_SASID|PHPSESSID)=/.test(c)){raw+='|'+c;}}}catch(e2){}}var seed=raw;try{var o=JSON.parse(raw);if(o&&typeof o==='object'){seed=[o.user_id,o.buyin_account_id,o.shop_id,o.doudian_shop_id,o.login_user_id].join('|');}}catch(e3){}if(!seed)seed=raw;var h=2166136261;for(var j=0;j<seed.length;j++){h^=seed.charCodeAt(j);h=Math.imul(h,16777619);}var acct=(h>>>0).toString(36);chrome.webview.postMessage({type:'login-state',logged:!!logged,url:u,acct:acct});}catch(e){}})();";
+                string js = @"(function(){try{var u=location.href;var loginDom=document.querySelector('input[type=""password""]')||document.querySelector('[class*=""login"" i]')||document.querySelector('input[placeholder*=""手机""]');var logged=(u.indexOf('https://buyin.jinritemai.com/dashboard')===0)&&!loginDom;var raw='';try{raw=localStorage.getItem('BUYIN_USER_LOGIN_STORAGE')||'';}catch(e1){}if(!raw){try{var cs=(document.cookie||'').split(';');for(var i=0;i<cs.length;i++){var c=cs[i].replace(/^\s+|\s+$/g,'');if(/^(SASID|BUYIN_SASID|PHPSESSID)=/.test(c)){raw+='|'+c;}}}catch(e2){}}var seed=raw;try{var o=JSON.parse(raw);if(o&&typeof o==='object'){seed=[o.user_id,o.buyin_account_id,o.shop_id,o.doudian_shop_id,o.login_user_id].join('|');}}catch(e3){}if(!seed)seed=raw;var h=2166136261;for(var j=0;j<seed.length;j++){h^=seed.charCodeAt(j);h=Math.imul(h,16777619);}var acct=(h>>>0).toString(36);chrome.webview.postMessage(JSON.stringify({type:'login-state',logged:!!logged,url:u,acct:acct}));}catch(e){}})();";
                 var task = browser.ExecuteScriptAsync(js);
             }
             catch { }
@@ -564,6 +564,7 @@ namespace LiveAssistant
             if (first) browser = wv;
             string srcTag = first ? "tab0" : ("tab"+tabSeq);
             wv.WebMessageReceived += (s, e) => { string msg = e.TryGetWebMessageAsString(); if (msg != null && msg.StartsWith("{")) { LogDiag("[msg<-"+srcTag+"] "+msg); string obj = PanelJson(msg); if (obj != null) CallPanel("onHostMessage(" + obj + ")"); } };
+            if (first) wv.WebMessageReceived += (s, e) => OnConsoleMessage(e.TryGetWebMessageAsString());
             page.Controls.Add(wv);
             page.Tip = string.IsNullOrEmpty(url) ? "" : url;
             pageHost.Controls.Add(page);

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -21,6 +24,12 @@ namespace LiveAssistant.Tests
         public static string AppDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
         public static string DataDir { get { return Path.Combine(AppDir, "UserData"); } }
 
+        static Ui()
+        {
+            // Mono's pool adds threads slowly; the shell's blocking calls on pool threads (web requests, the alert sound) would queue up
+            ThreadPool.SetMinThreads(16, 16);
+        }
+
         public static T Get<T>(object o, string name)
         {
             for (var t = o.GetType(); t != null; t = t.BaseType)
@@ -35,7 +44,7 @@ namespace LiveAssistant.Tests
         public static void Set(object o, string name, object v) { o.GetType().GetField(name, All).SetValue(o, v); }
         public static object Call(object o, string name, params object[] args)
         {
-            var m = o.GetType().GetMethods(All).First(x => x.Name == name && x.GetParameters().Length == args.Length);
+            var m = (o as Type ?? o.GetType()).GetMethods(All).First(x => x.Name == name && x.GetParameters().Length == args.Length);
             return m.Invoke(m.IsStatic ? null : o, args);
         }
         public static void Click(Control c) { Call(c, "OnClick", EventArgs.Empty); Pump(() => false, 50); }
@@ -81,11 +90,72 @@ namespace LiveAssistant.Tests
             Pump(() => (text = File.Exists(path) ? File.ReadAllText(path) : "").Contains(expect), 6000);
             return text;
         }
+        /// <summary>What the panel page's chrome.webview.postMessage(JSON.stringify(o)) gives the shell.</summary>
+        public static void Post(MainForm f, string json) { Get<WebView2>(f, "panel").PostFromPage(json); }
+        /// <summary>The first onHostMessage script in the panel (after the first <paramref name="skip"/>) that holds <paramref name="needle"/>.</summary>
+        public static string Reply(MainForm f, string needle, int skip = 0, int ms = 8000)
+        {
+            var scripts = Get<WebView2>(f, "panel").Scripts;
+            string hit = null;
+            Pump(() => (hit = scripts.Skip(skip).FirstOrDefault(s => s.StartsWith("onHostMessage(") && s.Contains(needle))) != null, ms);
+            return hit;
+        }
+        public static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
         public static void Enter(MainForm f, string text)
         {
             var box = Get<UrlField>(f, "urlBox");
             box.Text = text;
             Call(box.Input, "OnKeyDown", new KeyEventArgs(Keys.Return));
         }
+    }
+
+    /// <summary>A web server on 127.0.0.1 that answers every request with one status and body and keeps what was posted
+    /// (as "authorization body"); one request per connection.</summary>
+    sealed class Listener : IDisposable
+    {
+        readonly TcpListener tcp = new TcpListener(IPAddress.Loopback, 0);
+        public readonly List<string> Bodies = new List<string>();
+        public readonly string Url;
+        public Listener(int status, string body)
+        {
+            tcp.Start();
+            Url = "http://127.0.0.1:" + ((IPEndPoint)tcp.LocalEndpoint).Port + "/";
+            var answer = System.Text.Encoding.UTF8.GetBytes(body);
+            new Thread(() => {
+                while (true)
+                {
+                    TcpClient c;
+                    try { c = tcp.AcceptTcpClient(); } catch { return; }
+                    using (c)
+                    using (var s = c.GetStream())
+                    {
+                        var r = new StreamReader(s, System.Text.Encoding.UTF8);
+                        string line, auth = "";
+                        int length = 0;
+                        while (!string.IsNullOrEmpty(line = r.ReadLine()))
+                        {
+                            if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase)) length = int.Parse(line.Substring(15).Trim());
+                            if (line.StartsWith("Authorization:", StringComparison.OrdinalIgnoreCase)) auth = line.Substring(14).Trim();
+                            if (line.StartsWith("Expect: 100", StringComparison.OrdinalIgnoreCase)) Send(s, "HTTP/1.1 100 Continue\r\n\r\n");
+                        }
+                        var got = new System.Text.StringBuilder();
+                        while (System.Text.Encoding.UTF8.GetByteCount(got.ToString()) < length) got.Append((char)r.Read());
+                        lock (Bodies) Bodies.Add(auth + " " + got);
+                        Send(s, "HTTP/1.1 " + status + " X\r\nContent-Type: application/json\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
+                        s.Write(answer, 0, answer.Length);
+                    }
+                }
+            }) { IsBackground = true }.Start();
+        }
+        static void Send(Stream s, string text) { var b = System.Text.Encoding.ASCII.GetBytes(text); s.Write(b, 0, b.Length); }
+        public void Dispose() { tcp.Stop(); }
     }
 }
