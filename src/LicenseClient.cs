@@ -14,7 +14,7 @@ namespace LiveAssistant
     /// <summary>授权对接：登录 / 心跳 / 本地加密持久化 / 功能开关（plan+features）。</summary>
     public class LicenseClient
     {
-        public const string BASE = "https://www.service.example/api/v1";
+        public static readonly string BASE = Environment.GetEnvironmentVariable("LA_API_BASE") ?? "https://www.service.example/api/v1";   // LA_API_BASE 可改
         public const string BOARD = "https://www.service.example/board/";
 
         /// <summary>免费版开关。true = 无需登录、不弹登录窗、功能全开。</summary>

@@ -34,7 +34,7 @@ namespace LiveAssistant {
                 string local = "";
                 try { if (File.Exists(verFile)) local = File.ReadAllText(verFile, Encoding.UTF8).Trim(); } catch {}
 
-                string mf = ResGetText("https://www.res-update.example/download/res/manifest.json?t=" + DateTime.Now.Ticks);
+                string mf = ResGetText(RES_BASE + "manifest.json?t=" + DateTime.Now.Ticks);
                 if (string.IsNullOrEmpty(mf)) { LogDiag("res-update: empty manifest"); return; }
 
                 string remote = JsonStr(mf, "version");

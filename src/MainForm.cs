@@ -941,7 +941,7 @@ namespace LiveAssistant
         const int HK_BASE = 9000, HK_PROD_BASE = 96, MOD_NOREPEAT = 0x4000, CAP_H = 40;
         const long LA_LOG_MAX = 2 << 20, ACTION_LOG_MAX = 2 << 20, BIN_LOG_MAX = 4 << 20;
         const string UpdateStagingDirName = "update";
-        static readonly string RES_BASE = "https://www.res-update.example/download/res/";
+        static readonly string RES_BASE = Environment.GetEnvironmentVariable("LA_RES_BASE") ?? "https://www.res-update.example/download/res/";   // LA_RES_BASE 可改
         // 资产 manifest 验签公钥（私钥离线保存）
         const string RES_PUBKEY = "<RSAKeyValue><Modulus>tH+Luxk/eVaQfj9l0fxznEWY6wNG+BAEuDMkqp3dxnQq2YjUbRI0jBKm0BH9P9AEb0PurITr3zqgUkyhGzjgfppFYpBz0bEKJoUkTtSRlbH4D99aG6doo0iLDv/ru8zoGceY0OczEb28zpRMbM31jYAFKRD3Ey6T4IwJHwl167SiTpdbcdj5g95ZMUGg2mRFSn+R2wvhhuDtzalXMOveVXtsY/UgE1WvvwXvYsyWwjZxOuBucI6SwFFQAWRlj4DO3jMbwC/Kd76w+aCdmBxklRZtSXYasfmpG35Pd6qvRAVeH+EvPVIrdmNmyRdsUBzwIs/J5nPEOiXWV0DtZ+LNxw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
         // 面板页可以发来的消息类型（白名单）

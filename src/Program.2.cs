@@ -554,6 +554,9 @@ namespace LiveAssistant
                     wv.CoreWebView2.NewWindowRequested += (ss, ee) => { ee.Handled = true; this.BeginInvoke(new Action(() => NewTab(ee.Uri))); };
                     wv.CoreWebView2.Settings.IsStatusBarEnabled = !first;
                     wv.CoreWebView2.Settings.AreDevToolsEnabled = NewSettings().AreDevToolsEnabled;
+                    // 控制台页：资源更新带来的 inject.js 在文档创建时注入（window.__rapDispatch 由它提供）
+                    string inject = Path.Combine(appDir, "inject.js");
+                    if (first && File.Exists(inject)) wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(File.ReadAllText(inject, Encoding.UTF8));
                 }
             };
             wv.NavigationCompleted += (s, e) =>

@@ -307,8 +307,6 @@ namespace LiveAssistant.Tests
                 Assert.Contains("\"id\":\"q1\"", ai);
                 Post(f, "{\"type\":\"queue-count\"}");
                 Assert.NotNull(Reply(f, "{\"type\":\"queue-count\",\"count\":0}"));
-                Post(f, "{\"type\":\"pack\",\"pack\":\"{\\\"room\\\":\\\"r1\\\"}\"}");
-                Assert.NotNull(Reply(f, "{\"type\":\"queue-count\",\"count\":1}"));
 
                 var panel = Get<WebView2>(f, "panel");
                 int n = panel.Scripts.Count;

@@ -24,10 +24,22 @@ namespace LiveAssistant.Tests
         public static string AppDir { get { return AppDomain.CurrentDomain.BaseDirectory; } }
         public static string DataDir { get { return Path.Combine(AppDir, "UserData"); } }
 
+        public static readonly int ApiPort = FreePort(), ResPort = FreePort();
         static Ui()
         {
             // Mono's pool adds threads slowly; the shell's blocking calls on pool threads (web requests, the alert sound) would queue up
             ThreadPool.SetMinThreads(16, 16);
+            // the vendor servers are this machine's stand-ins, when a test starts them (README: Settings)
+            Environment.SetEnvironmentVariable("LA_API_BASE", "http://127.0.0.1:" + ApiPort + "/api/v1");
+            Environment.SetEnvironmentVariable("LA_RES_BASE", "http://127.0.0.1:" + ResPort + "/");
+        }
+        /// <summary>Starts stubs/<paramref name="script"/> PORT args as README says, once it listens.</summary>
+        public static Process Server(string script, int port, string args = "")
+        {
+            var path = Path.GetFullPath(Path.Combine(AppDir, "../../../../../stubs", script));
+            var p = Process.Start(new ProcessStartInfo("python3", "-u \"" + path + "\" " + port + " " + args) { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.Contains("on 127.0.0.1:" + port, p.StandardOutput.ReadLine());
+            return p;
         }
 
         public static T Get<T>(object o, string name)

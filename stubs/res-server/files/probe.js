@@ -1,0 +1,1 @@
+// Placeholder for the vendor product-page probe script.
