@@ -34,7 +34,7 @@ namespace LiveAssistant.Tests
                 Assert.Equal("window.__old = 1;", File.ReadAllText(Path.Combine(AppDir, "inject.js.bak")));
                 Assert.Equal("<html><body>panel</body></html>", File.ReadAllText(Path.Combine(AppDir, "assistant.html.bak")));
                 Assert.Equal("2.0", File.ReadAllText(version).Trim('\uFEFF'));
-                Assert.True(Pump(() => Log("la_log.txt", "").Split('\n').Count(l => l.Contains("面板页载入")) == 2), "the panel was not reloaded");
+                Assert.True(Pump(() => { var l = Log("la_log.txt", ""); return l.LastIndexOf("面板页载入") > l.IndexOf("all updated"); }), "the panel was not reloaded");
                 Assert.Contains("window.__old = 1;", Get<WebView2>(f, "browser").Scripts);   // the inject.js there was at this start
             });
             Run("--version 2.0", true, "la_log.txt", "res-update: up to date 2.0 (signature ok)", f =>
