@@ -87,7 +87,8 @@ namespace LiveAssistant.Tests
         /// <summary>A start as the user makes it: UserData laid anew (unless kept), a panel page in the program folder.</summary>
         public static MainForm Start(bool keepData = false)
         {
-            if (!keepData && Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
+            // the last form's pool threads may still be writing its logs: try again until the folder is gone
+            if (!keepData) Pump(() => { try { if (Directory.Exists(DataDir)) Directory.Delete(DataDir, true); return true; } catch (IOException) { return false; } }, 3000);
             File.WriteAllText(Path.Combine(AppDir, "assistant.html"), "<html><body>panel</body></html>");
             var f = new MainForm();
             f.Show();
