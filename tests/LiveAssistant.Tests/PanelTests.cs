@@ -142,8 +142,12 @@ namespace LiveAssistant.Tests
                 Assert.Contains("\"msg\":\"没找到 Python，转文字需要本机 Python 3.10+\"", Reply(f, "\"type\":\"asr-fail\""));
             }
             finally { f.Close(); }
-            // the shipped worker as DyAsr runs it (python.exe is python3 here); faster-whisper is not installed
-            Assert.Equal("{\"type\": \"asr-fail\", \"msg\": \"没装 faster-whisper（pip install faster-whisper）\"}", Worker(media));
+            // the shipped worker as DyAsr runs it (python.exe is python3 here), with stubs/faster_whisper (pocketsphinx):
+            // an mp4 of Debian's test speech "go forward ten meters"
+            var speech = Path.Combine(Path.GetTempPath(), "la-asr-speech.mp4");
+            using (var ff = Process.Start(new ProcessStartInfo("ffmpeg", "-loglevel error -nostdin -y -f s16le -ar 16000 -ac 1 -i /usr/share/pocketsphinx/test/data/goforward.raw \"" + speech + "\"") { UseShellExecute = false }))
+                ff.WaitForExit();
+            Assert.StartsWith("{\"type\": \"asr-ok\", \"text\": \"go forward", Worker(speech));
             Assert.Equal("{\"type\": \"asr-fail\", \"msg\": \"找不到视频文件：" + media + ".gone\"}", Worker(media + ".gone"));
         }
         static string Worker(string media)
@@ -152,6 +156,7 @@ namespace LiveAssistant.Tests
             var psi = new ProcessStartInfo("python3", "-u \"" + Path.Combine(AppDir, "asr", "asr_worker.py") + "\" \"" + media + "\" \"" + models + "\" tiny cpu ffmpeg")
                 { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 };
             psi.EnvironmentVariables["PYTHONUTF8"] = "1";
+            psi.EnvironmentVariables["PYTHONPATH"] = Path.GetFullPath(Path.Combine(AppDir, "../../../../../stubs"));
             using (var p = Process.Start(psi)) { var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); return o.Trim(); }
         }
 
