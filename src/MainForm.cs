@@ -1160,10 +1160,10 @@ namespace LiveAssistant
             tab.Dispose();
         }
         void OpenInNewTab(string url) { NewTab(url); }
-        // 控制台导航完成：查登录状态；正在看控制台时刷新地址框
+        // 标签页导航完成：控制台查登录状态；正在看这个标签时刷新地址框和星标
         void TabNavigationChanged(WebView2 view)
         {
-            DetectLogin();
+            if (view == browser) DetectLogin();
             if (FindView(tabs.SelectedTab) == view) UpdateUrlBox();
         }
         // 资源更新后（及面板首次就绪）载入 appDir\assistant.html

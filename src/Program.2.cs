@@ -561,8 +561,8 @@ namespace LiveAssistant
             };
             wv.NavigationCompleted += (s, e) =>
             {
-                // 只有第一个标签页（控制台）需要检测登录状态
-                if (first) TabNavigationChanged(wv);
+                // 每个标签页导航完成都刷新地址框；检测登录状态只在控制台（见 TabNavigationChanged）
+                TabNavigationChanged(wv);
             };
             if (first) browser = wv;
             string srcTag = first ? "tab0" : ("tab"+tabSeq);

@@ -85,6 +85,10 @@ namespace LiveAssistant.Tests
                 Enter(f, "example.org/c");
                 var second = (WebView2)tabs.TabPages[1].Controls[0];
                 Assert.True(Pump(() => Source(second) == "https://example.org/c"));
+                Enter(f, "example.org/d");
+                Assert.True(Pump(() => Source(second) == "https://example.org/d"));
+                Click(Get<NavButton>(f, "btnBack"));
+                Assert.True(Pump(() => Get<UrlField>(f, "urlBox").Text == "https://example.org/c"), "the URL box did not follow Back in the second tab");
 
                 var first = (Rectangle)Call(tabs, "TabRect", 0);
                 Mouse(tabs, "OnMouseDown", MouseButtons.Left, first.X + 10, first.Y + 10);
@@ -136,6 +140,7 @@ namespace LiveAssistant.Tests
                 var tabs = Get<EdgeTabs>(f, "tabs");
                 Assert.Equal(2, tabs.TabPages.Count);
                 Assert.True(Pump(() => Source((WebView2)tabs.TabPages[1].Controls[0]) == "https://example.org/one"));
+                Assert.True(Pump(() => star.Glyph == "\uE735"), "the saved page opened from the menu is not shown as saved");
 
                 ((ToolStripMenuItem)((ToolStripMenuItem)menu.Items[0]).DropDownItems[0]).PerformClick();
                 Assert.Equal("控制台|https://example.org/one\n", File.ReadAllText(favFile));
