@@ -1013,6 +1013,7 @@ namespace LiveAssistant
                     if (gate.ShowDialog(this) != DialogResult.OK) Close();
             });
             BuildUi();
+            FormClosed += (s, e) => { if (alertTray != null) alertTray.Dispose(); };
             LoadFavorites();
             LoadHotkeys();
             panel.CreationProperties = NewProps();

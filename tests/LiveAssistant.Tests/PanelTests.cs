@@ -17,6 +17,7 @@ namespace LiveAssistant.Tests
         public void Alert_NoticeAndWebhookShapes()
         {
             var f = Start();
+            bool trayDisposed = false;
             try
             {
                 using (var hook = new Listener(200, "ok"))
@@ -34,7 +35,9 @@ namespace LiveAssistant.Tests
                         "{\"msgtype\":\"text\",\"text\":{\"content\":\"【dralato】掉线\\n直播间断流\"}}",
                         "{\"title\":\"直播告警\",\"text\":\"直播间断流\",\"level\":\"warn\",\"source\":\"calrotor\"}" }.OrderBy(b => b), bodies);
                 }
-                Assert.Equal("dralato", Get<NotifyIcon>(f, "alertTray").Text);
+                var tray = Get<NotifyIcon>(f, "alertTray");
+                Assert.Equal("dralato", tray.Text);
+                tray.Disposed += (s, e) => trayDisposed = true;
                 Post(f, "{\"type\":\"alert\",\"title\":\"t\",\"text\":\"x\",\"url\":\"file:///etc/passwd\"}");
                 Assert.Contains("告警 webhook 已拒绝（只允许 http/https）：file:///etc/passwd", Log("actions.log", "已拒绝"));
                 Post(f, "{\"type\":\"alert\",\"title\":\"t\",\"text\":\"x\"}");
@@ -43,6 +46,7 @@ namespace LiveAssistant.Tests
                 Assert.Contains("面板消息已丢弃（类型不在白名单）：shell", Log("la_log.txt", "已丢弃"));
             }
             finally { f.Close(); }
+            Assert.True(trayDisposed, "the alert's tray icon outlives the form");
         }
 
         [Fact]
