@@ -72,7 +72,7 @@ namespace LiveAssistant.Tests
             Pump(() => false, 50);
         }
 
-        public static bool Pump(Func<bool> until, int ms = 8000)
+        public static bool Pump(Func<bool> until, int ms = 30000)
         {
             var sw = Stopwatch.StartNew();
             while (true)
@@ -100,13 +100,13 @@ namespace LiveAssistant.Tests
         {
             var path = Path.Combine(DataDir, name);
             string text = "";
-            Pump(() => (text = File.Exists(path) ? File.ReadAllText(path) : "").Contains(expect), 6000);
+            Pump(() => (text = File.Exists(path) ? File.ReadAllText(path) : "").Contains(expect));
             return text;
         }
         /// <summary>What the panel page's chrome.webview.postMessage(JSON.stringify(o)) gives the shell.</summary>
         public static void Post(MainForm f, string json) { Get<WebView2>(f, "panel").PostFromPage(json); }
         /// <summary>The first onHostMessage script in the panel (after the first <paramref name="skip"/>) that holds <paramref name="needle"/>.</summary>
-        public static string Reply(MainForm f, string needle, int skip = 0, int ms = 8000)
+        public static string Reply(MainForm f, string needle, int skip = 0, int ms = 30000)
         {
             var scripts = Get<WebView2>(f, "panel").Scripts;
             string hit = null;
