@@ -100,8 +100,15 @@ namespace LiveAssistant.Tests
         {
             var path = Path.Combine(DataDir, name);
             string text = "";
-            Pump(() => (text = File.Exists(path) ? File.ReadAllText(path) : "").Contains(expect));
+            Pump(() => (text = Read(path)).Contains(expect));
             return text;
+        }
+        /// <summary>A file the program may be appending to on a pool thread, read without locking it out:
+        /// File.ReadAllText shares it for reading only, and the program drops a log batch it cannot append.</summary>
+        public static string Read(string path)
+        {
+            if (!File.Exists(path)) return "";
+            using (var r = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))) return r.ReadToEnd();
         }
         /// <summary>What the panel page's chrome.webview.postMessage(JSON.stringify(o)) gives the shell.</summary>
         public static void Post(MainForm f, string json) { Get<WebView2>(f, "panel").PostFromPage(json); }

@@ -87,8 +87,8 @@ namespace LiveAssistant.Tests
                     Post(f, "{\"type\":\"pack\",\"pack\":\"{\\\"n\\\":\\\"D\\\"}\"}");
                     Assert.Contains("pack dropped（连续 3 次被拒：未登录）：{\"n\":\"A\"}", Log("la_log.txt", "pack dropped"));
                     var queue = Path.Combine(DataDir, "report-queue.json");
-                    Assert.True(Pump(() => !File.ReadAllText(queue).Contains("A")), "A was not dropped");
-                    Assert.Equal("[\"{\\\"n\\\":\\\"B\\\"}\",\"{\\\"n\\\":\\\"C\\\"}\",\"{\\\"n\\\":\\\"D\\\"}\"]", File.ReadAllText(queue).Trim('\uFEFF'));
+                    Assert.True(Pump(() => !Read(queue).Contains("A")), "A was not dropped");
+                    Assert.Equal("[\"{\\\"n\\\":\\\"B\\\"}\",\"{\\\"n\\\":\\\"C\\\"}\",\"{\\\"n\\\":\\\"D\\\"}\"]", Read(queue).Trim('\uFEFF'));
                     Assert.EndsWith("\":1}", File.ReadAllText(Path.Combine(DataDir, "report-queue.fail.json")));   // B's first refusal
                 }
                 finally { api.Kill(); }
