@@ -618,7 +618,8 @@ namespace LiveAssistant
             if (string.IsNullOrWhiteSpace(packJson)) return;
             var q = ReadQueue(); q.Add(packJson); WriteQueue(q);
             // Starts a flush without waiting for it. The file is re-read there, so the newly added
-            // pack is included.
+            // pack is included. While a pass is running none starts; that pass keeps the new pack
+            // and a later one sends it.
             var ft = FlushQueue();   // 后台重传
         }
         public string QueueCount() { return ReadQueue().Count.ToString(); }
@@ -649,11 +650,16 @@ namespace LiveAssistant
             try { File.WriteAllText(FailPath, new JavaScriptSerializer().Serialize(d), Encoding.UTF8); } catch { }
         }
 
+        bool flushing;   // 一次只跑一轮（定时器和入队都会触发重传）
+
         /// <summary>重传离线队列：从开头逐条 POST（每轮最多 30 条），成功就移除；同一条被拒 3 次就丢掉。</summary>
         public async Task FlushQueue()
         {
+            if (flushing) return;
             var q = ReadQueue();
             if (q.Count == 0) return;
+            flushing = true;
+            int read = q.Count;
             var fails = ReadFails();
             bool failsChanged = false;
             bool dropped = false;
@@ -699,7 +705,11 @@ namespace LiveAssistant
                 fails.Remove(PackKey(pack)); failsChanged = true;
                 sent++;
             }
+            flushing = false;
             if (failsChanged) WriteFails(fails);
+            // Packs enqueued while this pass awaited the server were appended to the file after
+            // the `read` entries it started with; they are kept.
+            if (sent > 0 || dropped) { var now = ReadQueue(); for (int i = read; i < now.Count; i++) q.Add(now[i]); }
             // Accepted packs are always the first `sent` entries, because dropped ones were
             // already removed. So removing the range from 0 removes exactly the uploaded packs.
             if (sent > 0) { q.RemoveRange(0, sent); WriteQueue(q); log("pack uploaded: " + sent + "，队列剩 " + q.Count); }

@@ -249,22 +249,22 @@ namespace LiveAssistant {
                     await WaitMs(2800); // 让内嵌 JSON 渲染完
                     // 首选：商品名 + 价（与页面同源的 <script> 数据）
                     string outObj = await Eval(w.CoreWebView2,
-                        "(function(){var f=function(s){try{var re=/" + SkuRe.Js("n") + "(.{1,120}?)" + SkuRe.Js("nMid") + SkuRe.Js("nTail") + "/;var m=s.match(re);return m?JSON.parse(m[1]):''}catch(e){return ''}};var p=f(document.documentElement.innerHTML);if(!p)return '';try{p=decodeURIComponent(p)}catch(e){}return JSON.stringify({p:p})})()");
+                        "(function(){var f=function(s){try{var re=/" + SkuRe.Js("n") + "(.{1,120}?)" + SkuRe.Js("nMid") + SkuRe.Js("nTail") + "/;var m=s.match(re);return m?JSON.parse(m[1]):''}catch(e){return ''}};var p=f(document.documentElement.innerHTML);if(!p)return '';try{p=decodeURIComponent(p)}catch(e){}return p})()");
                     outObj = outObj ?? "";
                     string pp = outObj.Trim('"');
                     int pi = pp.IndexOf("|");
-                    // The first script returns "name|amount"; the amount is divided by 100 with
-                    // integer division, so 12999 becomes "129" and any fraction is dropped.
+                    // The first script returns "name|amount"; the amount is in cents, so 12999
+                    // becomes "129.99".
                     if (pi >= 0) {
                         int yuan = 0;
                         int.TryParse(pp.Substring(pi + 1), out yuan);
-                        finish(pp.Substring(0, pi), yuan > 0 ? (yuan / 100).ToString() : ""); return;
+                        finish(pp.Substring(0, pi), yuan > 0 ? (yuan / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : ""); return;
                     }
                     // 兜底：DOM 里带「商品名」的节点 + 价格节点
                     string outObj2 = await Eval(w.CoreWebView2,
                         "(function(){var n='';var all=document.querySelectorAll('*');for(var i=0;i<all.length;i++){var t=all[i].textContent||'';var ix=t.indexOf('商品名');if(ix>=0){var rest=t.slice(ix+3).replace(/^[\\s：:]+/,'');var e=/" + SkuRe.Js("end") + "/.exec(rest);n=(e?rest.slice(0,e.index):rest).replace(/^[\\s：:]+|[\\s：:]+$/g,'');break}};var pe=document.querySelector('.m-price-item-special');var r='';if(pe){var ts=pe.querySelectorAll('div');for(var j=0;j<ts.length;j++){var v=(ts[j].textContent||'').replace(/[^0-9.]/g,'');if(v){r=v;break}}};var out={n:n,p:r};return JSON.stringify(out)})()");
                     outObj2 = outObj2 ?? "";
-                    string json = outObj2.Trim('"');
+                    string json = new JavaScriptSerializer().Deserialize<string>(outObj2) ?? "";   // the result comes back as a JSON string
                     // The JSON is read with regex rather than a parser; only escaped double quotes
                     // inside the name are unescaped.
                     string gn = Regex.Match(json, "\"n\"\\s*:\\s*\"(.*?)\"").Groups[1].Value.Replace("\\\"", "\"");

@@ -91,14 +91,14 @@ namespace LiveAssistant
                 }
             }
             catch { }
-            // These are fallback locations used only when the exe is not on PATH. They are checked
-            // in the listed order.
+            // These are fallback locations for python.exe, used only when it is not on PATH. They
+            // are checked in the listed order.
             var extra = new[] {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\Python\Python312\python.exe"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"Programs\Python\Python311\python.exe"),
                 @"C:\Python312\python.exe", @"C:\Python311\python.exe"
             };
-            foreach (var p in extra) { try { if (File.Exists(p)) return p; } catch { } }
+            foreach (var p in extra) { try { if (exe == "python.exe" && File.Exists(p)) return p; } catch { } }
             // An empty string, not null, means not found. Callers test Length.
             return "";
         }
@@ -168,6 +168,7 @@ namespace LiveAssistant
                 };
                 proc.EnableRaisingEvents = true;
                 proc.Exited += (s, ev) => {
+                    proc.WaitForExit();   // Exited can come before the last stdout lines are read
                     Action done = () => {
                         try
                         {
@@ -196,6 +197,7 @@ namespace LiveAssistant
                             else CallPanel("onHostMessage(" + TagSource(failMsg ?? "{\"type\":\"asr-fail\",\"msg\":\"转文字失败\"}", "tab0") + ")");
                         }
                         catch (Exception ex) { LogDiag("asr 回调异常 " + ex.Message); }
+                        proc.Dispose();
                     };
                     // Exited fires on a worker thread, so the panel update is marshalled back to
                     // the UI thread.

@@ -39,10 +39,10 @@ namespace LiveAssistant
             rq.Timeout = 60000; rq.ReadWriteTimeout = 60000;
             rq.Headers[HttpRequestHeader.Authorization] = "Bearer " + key;
             rq.ContentLength = rb.Length;
-            using (var w = rq.GetRequestStream()) w.Write(rb, 0, rb.Length);
 
             string body;
-            try { using (var r = new StreamReader(((HttpWebResponse)rq.GetResponse()).GetResponseStream(), Encoding.UTF8)) body = r.ReadToEnd(); }
+            try { using (var w = rq.GetRequestStream()) w.Write(rb, 0, rb.Length);
+                  using (var r = new StreamReader(((HttpWebResponse)rq.GetResponse()).GetResponseStream(), Encoding.UTF8)) body = r.ReadToEnd(); }
             catch (WebException ex)
             {
                 string ebody=""; int code=0;
@@ -136,7 +136,7 @@ namespace LiveAssistant
             int n;
             if (key.Length >= 2 && (key[0]=='F' || key[0]=='f') && int.TryParse(key.Substring(1), out n) && n>=1 && n<=24) return 0x70 + (n-1);
             if (key.Length == 1) { char c = char.ToUpper(key[0]); if (c>='A' && c<='Z') return c; if (c>='0' && c<='9') return c; }
-            if (key == "Space") return 0x20;
+            if (key.Equals("Space", StringComparison.OrdinalIgnoreCase)) return 0x20;
             if (key.Length >= 4 && key.StartsWith("Num", StringComparison.OrdinalIgnoreCase) && int.TryParse(key.Substring(3), out n) && n>=0 && n<=9) return 0x60 + n;
             return 0;
         }
@@ -478,13 +478,13 @@ namespace LiveAssistant
     if(sc>bestScore){bestScore=sc;best=el;bestR=r;}
   }
   if(!best)return 'offscreen:'+cands.length;
-  try{best.scrollIntoView({block:'center'});}catch(e){}
+  try{best.scrollIntoView({block:'center'});bestR=best.getBoundingClientRect();}catch(e){}
   return 'ok:'+Math.round(bestR.left+bestR.width/2)+':'+Math.round(bestR.top+bestR.height/2)+':'+(best.tagName||'')+':'+cands.length+':'+Math.round(bestScore);
 })()";
                 var task = wv.CoreWebView2.ExecuteScriptAsync(js);
                 task.ContinueWith(ti =>
                 {
-                    string res=""; try { if(!ti.IsFaulted) res = ti.Result ?? ""; } catch {}
+                    string res=""; try { if(!ti.IsFaulted) res = (ti.Result ?? "").Trim('"'); } catch {}
                     LogDiag("直播大屏 智能 candidate probe => " + res);
                     if (res.StartsWith("ok:"))
                     {

@@ -73,6 +73,8 @@ namespace LiveAssistant.Tests
                     Post(f, ask.Replace("{0}", "r3").Replace("{1}", "k1").Replace("{2}", ai.Url));
                     Assert.Contains("\"type\":\"reply-speechtext-fail\"", Reply(f, "\"id\":\"r3\""));
                 }
+                var down = (System.Collections.Generic.Dictionary<string, object>)Call(typeof(MainForm), "AiHttpPost", new Uri("http://127.0.0.1:" + FreePort() + "/"), "m1", "k1", "p", 60);
+                Assert.Equal("net", down["code"]);   // no server: a failure, not an exception
             }
             finally { f.Close(); }
         }

@@ -85,10 +85,13 @@ namespace LiveAssistant.Tests
                     Post(f, "{\"type\":\"pack\",\"pack\":\"{\\\"n\\\":\\\"C\\\"}\"}");
                     Assert.Contains("pack rejected（第 2 次，稍后重试：未登录）", Log("la_log.txt", "第 2 次"));
                     Post(f, "{\"type\":\"pack\",\"pack\":\"{\\\"n\\\":\\\"D\\\"}\"}");
+                    Post(f, "{\"type\":\"pack\",\"pack\":\"{\\\"n\\\":\\\"E\\\"}\"}");   // while D's pass awaits the server
                     Assert.Contains("pack dropped（连续 3 次被拒：未登录）：{\"n\":\"A\"}", Log("la_log.txt", "pack dropped"));
                     var queue = Path.Combine(DataDir, "report-queue.json");
                     Assert.True(Pump(() => !Read(queue).Contains("A")), "A was not dropped");
-                    Assert.Equal("[\"{\\\"n\\\":\\\"B\\\"}\",\"{\\\"n\\\":\\\"C\\\"}\",\"{\\\"n\\\":\\\"D\\\"}\"]", Read(queue).Trim('\uFEFF'));
+                    Assert.Equal("[\"{\\\"n\\\":\\\"B\\\"}\",\"{\\\"n\\\":\\\"C\\\"}\",\"{\\\"n\\\":\\\"D\\\"}\",\"{\\\"n\\\":\\\"E\\\"}\"]", Read(queue).Trim('\uFEFF'));
+                    Pump(() => false, 1500);
+                    Assert.Single(Read(Path.Combine(DataDir, "la_log.txt")).Split('\n'), l => l.Contains("pack dropped"));   // one pass at a time
                     Assert.EndsWith("\":1}", File.ReadAllText(Path.Combine(DataDir, "report-queue.fail.json")));   // B's first refusal
                 }
                 finally { api.Kill(); }
