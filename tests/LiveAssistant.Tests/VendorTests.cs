@@ -88,8 +88,9 @@ namespace LiveAssistant.Tests
                     Post(f, "{\"type\":\"pack\",\"pack\":\"{\\\"n\\\":\\\"E\\\"}\"}");   // while D's pass awaits the server
                     Assert.Contains("pack dropped（连续 3 次被拒：未登录）：{\"n\":\"A\"}", Log("la_log.txt", "pack dropped"));
                     var queue = Path.Combine(DataDir, "report-queue.json");
-                    Assert.True(Pump(() => !Read(queue).Contains("A")), "A was not dropped");
-                    Assert.Equal("[\"{\\\"n\\\":\\\"B\\\"}\",\"{\\\"n\\\":\\\"C\\\"}\",\"{\\\"n\\\":\\\"D\\\"}\",\"{\\\"n\\\":\\\"E\\\"}\"]", Read(queue).Trim('\uFEFF'));
+                    string kept = "";   // the program rewrites the file: wait for the whole of it
+                    Assert.True(Pump(() => !(kept = Read(queue)).Contains("A") && kept.EndsWith("]")), "A was not dropped");
+                    Assert.Equal("[\"{\\\"n\\\":\\\"B\\\"}\",\"{\\\"n\\\":\\\"C\\\"}\",\"{\\\"n\\\":\\\"D\\\"}\",\"{\\\"n\\\":\\\"E\\\"}\"]", kept.Trim('\uFEFF'));
                     Pump(() => false, 1500);
                     Assert.Single(Read(Path.Combine(DataDir, "la_log.txt")).Split('\n'), l => l.Contains("pack dropped"));   // one pass at a time
                     Assert.EndsWith("\":1}", File.ReadAllText(Path.Combine(DataDir, "report-queue.fail.json")));   // B's first refusal
