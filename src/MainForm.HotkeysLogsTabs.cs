@@ -105,9 +105,9 @@ namespace LiveAssistant
                 if (IsModifierVk(vk)) { LogAction("热键已拒绝（不能只用修饰键）：" + kv.Value); continue; }
                 if (vk > 0 && RegisterHotKey(this.Handle, HK_BASE + kv.Key, MOD_NOREPEAT, vk)) hkRegistered.Add(HK_BASE + kv.Key);
             }
-            // 商品热键（组合键取自 hotProductMap，最多 HK_PROD_BASE 个）
+            // 商品热键（组合键取自 hotProductMap，最多 HK_PROD_MAX 个）
             int mods; int v;
-            for (int i = 0; i < hotProducts.Count && i < HK_PROD_BASE; i++)
+            for (int i = 0; i < hotProducts.Count && i < HK_PROD_MAX; i++)
             {
                 if (!ParseCombo(hotProductMap.ContainsKey(hotProducts[i]) ? hotProductMap[hotProducts[i]] : "", out mods, out v)) continue;
                 if (v <= 0) continue;
@@ -422,7 +422,7 @@ namespace LiveAssistant
             return false;
         }
         // 从设置文件里读上次的直播间编号（lastRoomId）。拿不到返回空
-        string dashStateRoomId()
+        string LastRoomId()
         {
             try
             {

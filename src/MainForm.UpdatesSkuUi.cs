@@ -256,9 +256,9 @@ namespace LiveAssistant {
                     // The first script returns "name|amount"; the amount is in cents, so 12999
                     // becomes "129.99".
                     if (pi >= 0) {
-                        int yuan = 0;
-                        int.TryParse(pp.Substring(pi + 1), out yuan);
-                        finish(pp.Substring(0, pi), yuan > 0 ? (yuan / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : ""); return;
+                        int cents = 0;
+                        int.TryParse(pp.Substring(pi + 1), out cents);
+                        finish(pp.Substring(0, pi), cents > 0 ? (cents / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : ""); return;
                     }
                     // 兜底：DOM 里带「商品名」的节点 + 价格节点
                     string outObj2 = await Eval(w.CoreWebView2,
@@ -466,7 +466,7 @@ namespace LiveAssistant {
             statusBar.SizingGrip = false; statusBar.GripStyle = ToolStripGripStyle.Hidden;
             statusBar.Font = this.Font;
             stInfo = new ToolStripStatusLabel("就绪。左侧第一个标签页登录百应中控台后，右侧助手即可联动。");
-            stInfo.ForeColor = Color.FromArgb(HK_PROD_BASE, 104, 112);
+            stInfo.ForeColor = Color.FromArgb(96, 104, 112);
             statusBar.Items.Add(stInfo);
 
             // 可拖拽分屏：左侧页面 | 右侧助手面板

@@ -663,9 +663,9 @@ namespace LiveAssistant
         {
             if (string.IsNullOrEmpty(u)) return "";
             // Host plus path is shown and the query is dropped. A url that fails to parse is
-            // truncated to CAP_H characters with an ellipsis.
+            // truncated to 40 characters with an ellipsis.
             try { var x = new Uri(u); return x.Host + (x.AbsolutePath == "/" ? "" : x.AbsolutePath); }
-            catch { return u.Length > CAP_H ? u.Substring(0, CAP_H) + "…" : u; }
+            catch { return u.Length > 40 ? u.Substring(0, 40) + "…" : u; }
         }
 
         private static string JsonQuote(string s)
@@ -937,10 +937,10 @@ namespace LiveAssistant
         }
 
         // ---------- 壳：常量、字段、启动 ----------
-        internal static bool DebugChannel_;   // --debug / LA_DEBUG=1：只有这时才开 DevTools
+        internal static bool DebugMode;   // --debug / LA_DEBUG=1：只有这时才开 DevTools
         const string HOME = "https://buyin.jinritemai.com/dashboard/live/control";
         const string APP_VER = "3.74";
-        const int HK_BASE = 9000, HK_PROD_BASE = 96, MOD_NOREPEAT = 0x4000, CAP_H = 40;
+        const int HK_BASE = 9000, HK_PROD_MAX = 96, MOD_NOREPEAT = 0x4000, CAP_H = 40;
         const long LA_LOG_MAX = 2 << 20, ACTION_LOG_MAX = 2 << 20, BIN_LOG_MAX = 4 << 20;
         const string UpdateStagingDirName = "update";
         static readonly string RES_BASE = Environment.GetEnvironmentVariable("LA_RES_BASE") ?? "https://www.res-update.example/download/res/";   // LA_RES_BASE 可改
@@ -1053,7 +1053,7 @@ namespace LiveAssistant
         void SetStatus(string text) { if (stInfo != null) stInfo.Text = text; }
         CoreWebView2CreationProperties NewProps() { return new CoreWebView2CreationProperties { UserDataFolder = dataDir }; }
         class ViewSettings { public bool AreDevToolsEnabled; }
-        static ViewSettings NewSettings() { return new ViewSettings { AreDevToolsEnabled = DebugChannel_ }; }
+        static ViewSettings NewSettings() { return new ViewSettings { AreDevToolsEnabled = DebugMode }; }
         static Task<string> Eval(CoreWebView2 core, string js) { return core.ExecuteScriptAsync(js); }
         static Task WaitMs(int ms) { return Task.Delay(ms); }
         // 分享页内嵌数据（RENDER_DATA / _ROUTER_DATA）→ JSON 文本；没有则 "{}"

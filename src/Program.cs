@@ -22,7 +22,7 @@ namespace LiveAssistant
             // arguments.
             bool debugMode = Array.IndexOf(cmd, "--debug") > 0 || Environment.GetEnvironmentVariable("LA_DEBUG") == "1";
             // Set before MainForm is constructed so the form sees the debug state from the start.
-            MainForm.DebugChannel_ = debugMode;
+            MainForm.DebugMode = debugMode;
             // UI 预览模式：--debug 且带 --ui-preview 时使用独立实例锁。
             bool uiPreview = debugMode && Array.IndexOf(cmd, "--ui-preview") > 0;
 
