@@ -42,7 +42,7 @@ namespace LiveAssistant
 
             string body;
             try { using (var w = rq.GetRequestStream()) w.Write(rb, 0, rb.Length);
-                  using (var r = new StreamReader(((HttpWebResponse)rq.GetResponse()).GetResponseStream(), Encoding.UTF8)) body = r.ReadToEnd(); }
+                  using (var r = new StreamReader(rq.GetResponse().GetResponseStream(), Encoding.UTF8)) body = r.ReadToEnd(); }
             catch (WebException ex)
             {
                 string ebody=""; int code=0;
@@ -300,7 +300,7 @@ namespace LiveAssistant
             try
             {
                 string js = @"(function(){try{var u=location.href;var loginDom=document.querySelector('input[type=""password""]')||document.querySelector('[class*=""login"" i]')||document.querySelector('input[placeholder*=""手机""]');var logged=(u.indexOf('https://buyin.jinritemai.com/dashboard')===0)&&!loginDom;var raw='';try{raw=localStorage.getItem('BUYIN_USER_LOGIN_STORAGE')||'';}catch(e1){}if(!raw){try{var cs=(document.cookie||'').split(';');for(var i=0;i<cs.length;i++){var c=cs[i].replace(/^\s+|\s+$/g,'');if(/^(SASID|BUYIN_SASID|PHPSESSID)=/.test(c)){raw+='|'+c;}}}catch(e2){}}var seed=raw;try{var o=JSON.parse(raw);if(o&&typeof o==='object'){seed=[o.user_id,o.buyin_account_id,o.shop_id,o.doudian_shop_id,o.login_user_id].join('|');}}catch(e3){}if(!seed)seed=raw;var h=2166136261;for(var j=0;j<seed.length;j++){h^=seed.charCodeAt(j);h=Math.imul(h,16777619);}var acct=(h>>>0).toString(36);chrome.webview.postMessage(JSON.stringify({type:'login-state',logged:!!logged,url:u,acct:acct}));}catch(e){}})();";
-                var task = browser.ExecuteScriptAsync(js);
+                browser.ExecuteScriptAsync(js);
             }
             catch { }
         }
@@ -364,7 +364,7 @@ namespace LiveAssistant
         }
 
         // 自动化视图：优先自动化页(tabs[0])，不存在/未就绪时退化为当前活动视图
-        Microsoft.Web.WebView2.WinForms.WebView2 AutoView()
+        WebView2 AutoView()
         {
             if (browser != null && browser.CoreWebView2 != null) return browser;
             return ActiveView();
@@ -426,9 +426,9 @@ namespace LiveAssistant
         {
             try
             {
-                string f = System.IO.Path.Combine(dataDir, "settings.json");
-                if (!System.IO.File.Exists(f)) return "";
-                string txt = System.IO.File.ReadAllText(f, System.Text.Encoding.UTF8);
+                string f = Path.Combine(dataDir, "settings.json");
+                if (!File.Exists(f)) return "";
+                string txt = File.ReadAllText(f, Encoding.UTF8);
                 string rid = JsonStr(txt, "lastRoomId");
                 return rid ?? "";
             }
@@ -488,7 +488,7 @@ namespace LiveAssistant
                     LogDiag("直播大屏 智能 candidate probe => " + res);
                     if (res.StartsWith("ok:"))
                     {
-                        var m = System.Text.RegularExpressions.Regex.Match(res, @"ok:(\d+):(\d+)");
+                        var m = Regex.Match(res, @"ok:(\d+):(\d+)");
                         if (m.Success
                             && int.TryParse(m.Groups[1].Value, out int x) && int.TryParse(m.Groups[2].Value, out int y)
                             && this.IsHandleCreated && wv.IsHandleCreated)
@@ -498,8 +498,8 @@ namespace LiveAssistant
                                 {
                                     if (wv.CoreWebView2 == null) return;
                                     string at = "\"x\":" + x + ",\"y\":" + y + ",\"button\":\"left\",\"clickCount\":1";
-                                    var down = wv.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent", "{\"type\":\"mousePressed\"," + at + "}");
-                                    var up = wv.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent", "{\"type\":\"mouseReleased\"," + at + "}");
+                                    wv.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent", "{\"type\":\"mousePressed\"," + at + "}");
+                                    wv.CoreWebView2.CallDevToolsProtocolMethodAsync("Input.dispatchMouseEvent", "{\"type\":\"mouseReleased\"," + at + "}");
                                 } catch {}
                             }));
                         }
@@ -544,16 +544,16 @@ namespace LiveAssistant
             tabSeq++;
             bool first = tabs.TabPages.Count == 0;
             var page = new EdgeTab(first ? "控制台" : ("新标签页 " + tabSeq));
-            var wv = new Microsoft.Web.WebView2.WinForms.WebView2 { Dock = DockStyle.Fill };
+            var wv = new WebView2 { Dock = DockStyle.Fill };
             wv.CreationProperties = NewProps();
             wv.CoreWebView2InitializationCompleted += (s, e) =>
             {
                 if (e.IsSuccess)
                 {
-                    wv.CoreWebView2.Profile.PreferredColorScheme = Microsoft.Web.WebView2.Core.CoreWebView2PreferredColorScheme.Dark;
+                    wv.CoreWebView2.Profile.PreferredColorScheme = CoreWebView2PreferredColorScheme.Dark;
                     wv.CoreWebView2.NewWindowRequested += (ss, ee) => { ee.Handled = true; this.BeginInvoke(new Action(() => NewTab(ee.Uri))); };
                     wv.CoreWebView2.Settings.IsStatusBarEnabled = !first;
-                    wv.CoreWebView2.Settings.AreDevToolsEnabled = NewSettings().AreDevToolsEnabled;
+                    wv.CoreWebView2.Settings.AreDevToolsEnabled = DebugMode;
                     // 控制台页：资源更新带来的 inject.js 在文档创建时注入（window.__rapDispatch 由它提供）
                     string inject = Path.Combine(appDir, "inject.js");
                     if (first && File.Exists(inject)) wv.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(File.ReadAllText(inject, Encoding.UTF8));
@@ -585,17 +585,17 @@ namespace LiveAssistant
             }
             catch { return null; }
         }
-        static Microsoft.Web.WebView2.WinForms.WebView2 FindView(EdgeTab page)
+        static WebView2 FindView(EdgeTab page)
         {
             if (page == null) return null;
             foreach (Control c in page.Controls)
             {
-                var v = c as Microsoft.Web.WebView2.WinForms.WebView2;
+                var v = c as WebView2;
                 if (v != null) return v;
             }
             return null;
         }
-        Microsoft.Web.WebView2.WinForms.WebView2 ActiveView()
+        WebView2 ActiveView()
         {
             var v = FindView(tabs.SelectedTab);
             return v != null ? v : browser;

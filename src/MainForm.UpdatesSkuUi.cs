@@ -4,12 +4,11 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Net;
-using System.Reflection.Emit;
-using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Drawing.Drawing2D;
 using System.Web.Script.Serialization;
@@ -46,7 +45,7 @@ namespace LiveAssistant {
                     return;
                 }
 
-                // ① 先验签:拿服务端带来的签名去套公钥——验证失败直接丢弃,绝不执行未签名内容
+                // 先验签:拿服务端带来的签名去套公钥——验证失败直接丢弃,绝不执行未签名内容
                 string sig = JsonStr(mf, "sig");
                 string canon = ResCanon(remote, minExe ?? "",
                     JsonStr(mf, "assistant.html") ?? "",
@@ -222,7 +221,7 @@ namespace LiveAssistant {
         void SkuFetch(string pid, string givenUrl = "") {
             WebView2 w = new WebView2(); w.Visible = false; w.Width = 900; w.Height = 700;
             try { w.CreationProperties = NewProps(); } catch { }
-            var self = this; try { self.Controls.Add(w); } catch { }
+            try { Controls.Add(w); } catch { }
             string url = !string.IsNullOrEmpty(givenUrl) && givenUrl.StartsWith("http") ? givenUrl : ("https://haohuo.jinritemai.com/views/product/item2?id=" + pid);
             bool done = false;
             Action<string, string> finish = delegate(string name, string price) {
@@ -235,10 +234,10 @@ namespace LiveAssistant {
                 bool ok = !string.IsNullOrEmpty(name) && name.Length >= 4;
                 try { lic.PostSkuFill(pid, ok ? name : "", price ?? "", 0); } catch { }
                 if (ok) LogAction("商品已读回（隐藏窗兜底）：" + name + (string.IsNullOrEmpty(price) ? "" : "（¥" + price + "）"));
-                try { self.Controls.Remove(w); w.Dispose(); } catch { }
+                try { Controls.Remove(w); w.Dispose(); } catch { }
             };
             w.CoreWebView2InitializationCompleted += delegate(object sender, CoreWebView2InitializationCompletedEventArgs e) {
-                try { var cs = NewSettings(); cs.AreDevToolsEnabled = false; w.CoreWebView2.Settings.AreDevToolsEnabled = false; } catch { }
+                try { w.CoreWebView2.Settings.AreDevToolsEnabled = false; } catch { }
                 try { w.CoreWebView2.Navigate(url); } catch { finish("", ""); }
             };
             w.NavigationCompleted += async delegate(object sender, CoreWebView2NavigationCompletedEventArgs e) {
@@ -246,9 +245,9 @@ namespace LiveAssistant {
                 try {
                     // The fixed delay lets the page render its embedded data before the scripts
                     // read the DOM.
-                    await WaitMs(2800); // 让内嵌 JSON 渲染完
+                    await Task.Delay(2800); // 让内嵌 JSON 渲染完
                     // 首选：商品名 + 价（与页面同源的 <script> 数据）
-                    string outObj = await Eval(w.CoreWebView2,
+                    string outObj = await w.CoreWebView2.ExecuteScriptAsync(
                         "(function(){var f=function(s){try{var re=/" + SkuRe.Js("n") + "(.{1,120}?)" + SkuRe.Js("nMid") + SkuRe.Js("nTail") + "/;var m=s.match(re);return m?JSON.parse(m[1]):''}catch(e){return ''}};var p=f(document.documentElement.innerHTML);if(!p)return '';try{p=decodeURIComponent(p)}catch(e){}return p})()");
                     outObj = outObj ?? "";
                     string pp = outObj.Trim('"');
@@ -261,7 +260,7 @@ namespace LiveAssistant {
                         finish(pp.Substring(0, pi), cents > 0 ? (cents / 100m).ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : ""); return;
                     }
                     // 兜底：DOM 里带「商品名」的节点 + 价格节点
-                    string outObj2 = await Eval(w.CoreWebView2,
+                    string outObj2 = await w.CoreWebView2.ExecuteScriptAsync(
                         "(function(){var n='';var all=document.querySelectorAll('*');for(var i=0;i<all.length;i++){var t=all[i].textContent||'';var ix=t.indexOf('商品名');if(ix>=0){var rest=t.slice(ix+3).replace(/^[\\s：:]+/,'');var e=/" + SkuRe.Js("end") + "/.exec(rest);n=(e?rest.slice(0,e.index):rest).replace(/^[\\s：:]+|[\\s：:]+$/g,'');break}};var pe=document.querySelector('.m-price-item-special');var r='';if(pe){var ts=pe.querySelectorAll('div');for(var j=0;j<ts.length;j++){var v=(ts[j].textContent||'').replace(/[^0-9.]/g,'');if(v){r=v;break}}};var out={n:n,p:r};return JSON.stringify(out)})()");
                     outObj2 = outObj2 ?? "";
                     string json = new JavaScriptSerializer().Deserialize<string>(outObj2) ?? "";   // the result comes back as a JSON string
@@ -350,7 +349,7 @@ namespace LiveAssistant {
             // from killed processes to close.
             for (int i = 0; i < 24 && !replaced; i++) {
                 try { File.Copy(me, target, true); replaced = true; }
-                catch { System.Threading.Thread.Sleep(500); }
+                catch { Thread.Sleep(500); }
             }
             if (!replaced) {
                 LogAction("自助更新：替换失败（文件被占用），请手动覆盖");
@@ -389,11 +388,11 @@ namespace LiveAssistant {
             // 品牌图标：优先用 brand16/32.png，拿不到再退回 exe 自带图标或 app.ico。
             brandImg = BrandImage(16);
             caption.Paint += Caption_Paint;
-            lblBrand = new System.Windows.Forms.Label(); lblBrand.Text = "dralato"
-                       ; lblBrand.AutoSize = false
-                       ; lblBrand.Font = new Font("Microsoft YaHei UI", 9.5f, FontStyle.Bold)
-                       ; lblBrand.ForeColor = Chrome.Ink; lblBrand.BackColor = Color.Transparent;
-                       lblBrand.TextAlign = ContentAlignment.MiddleLeft;
+            lblBrand = new Label(); lblBrand.Text = "dralato";
+            lblBrand.AutoSize = false;
+            lblBrand.Font = new Font("Microsoft YaHei UI", 9.5f, FontStyle.Bold);
+            lblBrand.ForeColor = Chrome.Ink; lblBrand.BackColor = Color.Transparent;
+            lblBrand.TextAlign = ContentAlignment.MiddleLeft;
 
             // 自绘标签栏（EdgeTabs）
             tabs = new EdgeTabs();

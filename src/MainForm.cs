@@ -56,8 +56,7 @@ namespace LiveAssistant
                     LogDiag("工具箱：CDP responseReceived mp4 rid=" + bareRid + " " + u);
                     if (rid.Length == 0) return;
                     // 抖音 requestId 形如 Network-184。把它传给正文读取回调
-                    var bareNoNet = rid.StartsWith("Network-") ? rid.Substring(8) : rid;
-                    onCover?.Invoke(bareNoNet);
+                    onCover?.Invoke(bareRid);
                 }
                 catch (Exception ex) { LogDiag("工具箱：CDP 回调异常 " + ex.Message); }
             };
@@ -126,8 +125,7 @@ namespace LiveAssistant
                     CallPanel("onHostMessage(" + TagSource("{\"type\":\"asr-fail\",\"msg\":\"缺少 asr\\asr_worker.py\"}", "tab0") + ")");
                     return;
                 }
-                var media0 = media;
-                if (!File.Exists(media0))
+                if (!File.Exists(media))
                 {
                     CallPanel("onHostMessage(" + TagSource("{\"type\":\"asr-fail\",\"msg\":\"找不到视频文件\"}", "tab0") + ")");
                     return;
@@ -139,7 +137,7 @@ namespace LiveAssistant
                 // The media, worker, model and ffmpeg paths are quoted because they may contain
                 // spaces. size is left bare, which is why it is first restricted to letters,
                 // digits, dot, underscore and dash. Anything else falls back to "small".
-                var psi = new ProcessStartInfo(py, "-u \"" + worker + "\" \"" + media0 + "\" \"" + modelDir + "\" " + size + " cpu \"" + ff + "\"") {
+                var psi = new ProcessStartInfo(py, "-u \"" + worker + "\" \"" + media + "\" \"" + modelDir + "\" " + size + " cpu \"" + ff + "\"") {
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -280,9 +278,8 @@ namespace LiveAssistant
                     // Stop at the start of Tick makes each timer fire once, one read per request
                     // id.
                     var t = new System.Windows.Forms.Timer { Interval = 200 };
-                    System.Windows.Forms.Timer[] tb = { t };
                     t.Tick += async delegate {
-                        tb[0].Stop();
+                        t.Stop();
                         if (done) return;
                         try
                         {
@@ -839,7 +836,7 @@ namespace LiveAssistant
                 object t = null;
                 // The result text is taken from text, then content, then reasoning. An empty
                 // string counts as failure.
-                if (r.ContainsKey("text")) t = r["text"]; else if (r.ContainsKey("content")) t = r["content"]; else if (r.ContainsKey("reasoning")) t = r["reasoning"]; else t = null;
+                if (r.ContainsKey("text")) t = r["text"]; else if (r.ContainsKey("content")) t = r["content"]; else if (r.ContainsKey("reasoning")) t = r["reasoning"];
                 string text = t == null ? "" : (Convert.ToString(t) ?? "");
                 var ok = t != null && text.Length > 0;
                 var sb = new StringBuilder();
@@ -892,10 +889,10 @@ namespace LiveAssistant
                     object content = null;
                     try
                     {
-                        var msg = j["choices"] as System.Collections.IList; if (msg != null && msg.Count > 0) {
-                            var m2 = (Dictionary<string, object>)msg[0];
-                            var mm = m2["message"] as Dictionary<string, object>;
-                            if (mm != null) mm.TryGetValue("content", out content); }
+                        var choices = j["choices"] as System.Collections.IList; if (choices != null && choices.Count > 0) {
+                            var choice = (Dictionary<string, object>)choices[0];
+                            var message = choice["message"] as Dictionary<string, object>;
+                            if (message != null) message.TryGetValue("content", out content); }
                     }
                     catch { }
                     if (content == null) { cb(AiFail("empty", "响应无 content")); return; }
@@ -1021,7 +1018,7 @@ namespace LiveAssistant
             panel.CreationProperties = NewProps();
             panel.CoreWebView2InitializationCompleted += (s, e) => {
                 if (!e.IsSuccess) { LogDiag("面板 WebView2 初始化失败"); return; }
-                panel.CoreWebView2.Settings.AreDevToolsEnabled = NewSettings().AreDevToolsEnabled;
+                panel.CoreWebView2.Settings.AreDevToolsEnabled = DebugMode;
                 OnResActivated();
             };
             panel.NavigationCompleted += (s, e) => { panelReady = true; lic.PushStatus(); NotifyPanelLoginState(loggedIn); };
@@ -1052,10 +1049,6 @@ namespace LiveAssistant
         }
         void SetStatus(string text) { if (stInfo != null) stInfo.Text = text; }
         CoreWebView2CreationProperties NewProps() { return new CoreWebView2CreationProperties { UserDataFolder = dataDir }; }
-        class ViewSettings { public bool AreDevToolsEnabled; }
-        static ViewSettings NewSettings() { return new ViewSettings { AreDevToolsEnabled = DebugMode }; }
-        static Task<string> Eval(CoreWebView2 core, string js) { return core.ExecuteScriptAsync(js); }
-        static Task WaitMs(int ms) { return Task.Delay(ms); }
         // 分享页内嵌数据（RENDER_DATA / _ROUTER_DATA）→ JSON 文本；没有则 "{}"
         const string DyUnwrapJs = "(function(){try{var e=document.getElementById('RENDER_DATA');if(e&&e.textContent)return decodeURIComponent(e.textContent);if(window._ROUTER_DATA)return JSON.stringify(window._ROUTER_DATA);if(window.SSR_RENDER_DATA)return JSON.stringify(window.SSR_RENDER_DATA);}catch(x){}return '{}';})()";
 
